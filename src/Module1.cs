@@ -21,6 +21,43 @@ internal partial class Module1
 	[FixedAddressValueType]
 	internal static unsafe delegate*<void>* __onexitbegin_app_domain;
 
+	/// <summary>
+	/// No native DllMain call is under way here, so the reason is none of them.
+	/// </summary>
+	internal static uint __scrt_native_dllmain_reason = uint.MaxValue;
+
+	internal static __scrt_native_startup_state __scrt_current_native_startup_state;
+
+	internal static bool vtablesInitialized;
+
+	internal static bool initializersRun;
+
+	internal static bool startupComplete;
+
+	internal static bool nativeStartupOwned;
+
+	internal static int unloadRegistered;
+
+	internal static int unloadHandled;
+
+	internal static int moduleRefCount;
+
+	internal static int holderRefCount;
+
+	/// <summary>
+	/// The GCHandle of the lock object, 0 for none.
+	/// </summary>
+	internal static long managedValueHandle;
+
+	/// <summary>
+	/// Begin and end of the per-process at-exit list, both stored encoded.
+	/// </summary>
+	internal static unsafe delegate*<void>* atExitTable;
+
+	internal static unsafe delegate*<void>* atExitTableCopy;
+
+	internal static ulong atExitListSize;
+
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[SecurityCritical]
 	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall)]
@@ -33,134 +70,111 @@ internal partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void* EncodePointer(void* _Ptr);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void ReleaseBuffer(NativeBuffer* p0, void* p1);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern uint DestroyAudioStream();
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe uint EnumerateDevices(_GUID p0, Int64Handle* p1, int* p2, int* p3, int* p4, uint* p5, uint* p6, uint* p7);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern uint StopAudioStream(int p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern uint ReadStreamBuffer(byte** p0, ulong* p1, uint* p2);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern uint GetStatusCode();
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern uint SetStreamFlags(ulong p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe uint GetAudioFormat(uint* p0, uint* p1, int* p2, ushort* p3, short* p4, short* p5);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void __ExceptionPtrDestroy(void* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void Sleep(uint p0);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("audiobridge", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void delete(void* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void __std_exception_copy(__std_exception_data* p0, __std_exception_data* p1);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void __ExceptionPtrCopy(void* p0, void* p1);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("audiobridge", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void SetBufferSize(void* p0, ulong p1);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void __std_exception_destroy(__std_exception_data* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern uint SubscribeSpeechMode(_GUID p0, eIntcSpeechMode p1, void* p2);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void AssistantUnsubscribe(_GUID p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void GetApiVersion(uint* p0, uint* p1);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern uint RegisterPdt(_GUID p0, uint p1);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern uint AssistantSubscribe(_GUID p0, char* p1, uint p2);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern uint UnregisterPdt(_GUID p0);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("audiobridge", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void* _getFiberPtrId();
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void _cexit();
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void abort();
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("audiobridge", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void __security_init_cookie();
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("audiobridge", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void terminate();
 
@@ -320,6 +334,24 @@ internal partial class Module1
 	}
 
 	/// <summary>
+	/// The module has its native half, so it has native vtables to set up.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool HasNativeVtables()
+	{
+		return true;
+	}
+
+	/// <summary>
+	/// The module has its native half, so it has native initializers to run.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool HasNativeInitializers()
+	{
+		return true;
+	}
+
+	/// <summary>
 	/// True when native vtables or initializers are present but have not run yet, and native
 	/// startup is still in its initial state.
 	/// </summary>
@@ -352,6 +384,21 @@ internal partial class Module1
 		InitializeDefaultAppDomain();
 	}
 
+	/// <summary>
+	/// Runs the default domain's callback; there is one domain, so the call is direct.
+	/// </summary>
+	[SecuritySafeCritical]
+	internal unsafe static void InitializeDefaultAppDomain()
+	{
+		KeepAliveCookie(null);
+	}
+
+	[SecurityCritical]
+	internal unsafe static void UninitializeDefaultDomain()
+	{
+		RunExitCallbacks(null);
+	}
+
 	[DebuggerStepThrough]
 	[SecurityCritical]
 	internal unsafe static void RegisterUnloadEvents(LanguageSupport* t)
@@ -364,6 +411,42 @@ internal partial class Module1
 	internal static void RunAppExitCallback()
 	{
 		_app_exit_callback();
+	}
+
+	[SecurityCritical]
+	internal unsafe static void _exit_callback()
+	{
+		RunAtExitList(ref atExitTable, ref atExitTableCopy, ref atExitListSize);
+	}
+
+	[SecurityCritical]
+	internal unsafe static void _app_exit_callback()
+	{
+		RunAtExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain, ref __exit_list_size_app_domain);
+	}
+
+	/// <summary>
+	/// Where the list exists, calls its entries from the last to the first, frees its table,
+	/// clears the three fields and releases the holder that its _initatexit call took.
+	/// </summary>
+	[SecurityCritical]
+	internal unsafe static void RunAtExitList(ref delegate*<void>* begin, ref delegate*<void>* end, ref ulong size)
+	{
+		if (begin != null)
+		{
+			delegate*<void>* first = (delegate*<void>*)DecodePointer(begin);
+			delegate*<void>* entry = (delegate*<void>*)DecodePointer(end);
+			while (entry > first)
+			{
+				entry--;
+				(*entry)();
+			}
+			Marshal.FreeHGlobal((IntPtr)first);
+			begin = null;
+			end = null;
+			size = 0uL;
+			ReleaseHolderReference();
+		}
 	}
 
 	/// <summary>
@@ -449,6 +532,36 @@ internal partial class Module1
 	}
 
 	/// <summary>
+	/// The load steps in order; each first names itself in t's slot, so that a failure reports
+	/// the step it happened in.
+	/// </summary>
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	internal unsafe static void InitializeModule(LanguageSupport* t)
+	{
+		ReportDefaultAppDomainFailure(t);
+
+		SetErrorMessage((NativeHandleSlot*)t, "The C++ module failed to load during native initialization.\n");
+		vtablesInitialized = true;
+		initializersRun = true;
+		if (__scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
+		{
+			__scrt_current_native_startup_state = __scrt_native_startup_state.initialized;
+			nativeStartupOwned = true;
+		}
+
+		SetErrorMessage((NativeHandleSlot*)t, "The C++ module failed to load during process initialization.\n");
+		_initatexit_m();
+
+		SetErrorMessage((NativeHandleSlot*)t, "The C++ module failed to load during appdomain initialization.\n");
+		_initatexit_app_domain();
+
+		RegisterUnloadEvents(t);
+		unloadRegistered = 1;
+		startupComplete = true;
+	}
+
+	/// <summary>
 	/// The reference count is raised inside the finally of a constrained region, so a thread abort
 	/// cannot split the increment from setting flag. flag then tells the handlers whether there is
 	/// a reference to undo before the load error is thrown.
@@ -493,6 +606,25 @@ internal partial class Module1
 				ReleaseLoadFailureHandle(t, null);
 			}
 			ThrowModuleLoadException(GetErrorMessage((NativeHandleSlot*)t), null);
+		}
+	}
+
+	/// <summary>
+	/// Runs the module's load when the assembly loads; the error slot lives only as long as the load.
+	/// </summary>
+	[ModuleInitializer]
+	[SecurityCritical]
+	internal unsafe static void StartModule()
+	{
+		LanguageSupport languageSupport;
+		AllocErrorSlot(&languageSupport);
+		try
+		{
+			LoadModuleOrFail(&languageSupport);
+		}
+		finally
+		{
+			FreeErrorSlot(&languageSupport);
 		}
 	}
 
@@ -548,6 +680,21 @@ internal partial class Module1
 		__ehvec_dtor(ptr, size, (ulong)count, destructor);
 	}
 
+	/// <summary>
+	/// Destroys the count elements of size bytes from ptr, the last first.
+	/// </summary>
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[SecurityCritical]
+	internal unsafe static void __ehvec_dtor(void* ptr, ulong size, ulong count, delegate*<void*, void> destructor)
+	{
+		byte* element = (byte*)ptr + size * count;
+		while (count-- > 0)
+		{
+			element -= size;
+			destructor(element);
+		}
+	}
+
 	[SecurityCritical]
 	[DebuggerStepThrough]
 	internal unsafe static ValueType GetManagedValue()
@@ -566,6 +713,32 @@ internal partial class Module1
 	{
 		managedValueHandle = 0L;
 		StoreManagedValue(value);
+	}
+
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	internal static void StoreManagedValue(object value)
+	{
+		managedValueHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToInt64();
+	}
+
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	internal static object GetManagedLock()
+	{
+		if (managedValueHandle == 0)
+		{
+			return null;
+		}
+		return GCHandle.FromIntPtr(new IntPtr(managedValueHandle)).Target;
+	}
+
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	internal static void FreeManagedValue()
+	{
+		GCHandle.FromIntPtr(new IntPtr(managedValueHandle)).Free();
+		managedValueHandle = 0L;
 	}
 
 	[DebuggerStepThrough]

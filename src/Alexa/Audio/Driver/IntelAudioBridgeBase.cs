@@ -70,6 +70,19 @@ namespace Alexa.Audio.Driver
             logger("Streaming stopped.");
         }
 
+        /// <summary>
+        /// 0, the engine's success, leaves the bridge available for streaming; any other response
+        /// code makes it unavailable.
+        /// </summary>
+        protected AudioBridgeStatus GetAudioBridgeStatusFromIntelResponse(uint intelResponse)
+        {
+            if (intelResponse == 0)
+            {
+                return AudioBridgeStatus.AvailableForStreaming;
+            }
+            return AudioBridgeStatus.NotAvailableForStreaming;
+        }
+
         protected KeyPhraseMetadata CurrentKeyPhraseMetadata
         {
             set

@@ -1,0 +1,11 @@
+namespace Alexa.Audio.Interface
+{
+    /// <summary>
+    /// Whether the audio bridge can stream.
+    /// </summary>
+    public enum AudioBridgeStatus
+    {
+        AvailableForStreaming,
+        NotAvailableForStreaming
+    }
+}
