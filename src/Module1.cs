@@ -311,16 +311,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool __scrt_is_safe_for_managed_code()
 	{
-		int flag;
-		if (__scrt_native_dllmain_reason <= 1u)
-		{
-			flag = 0;
-		}
-		else
-		{
-			flag = 1;
-		}
-		return (byte)flag != 0;
+		return __scrt_native_dllmain_reason > 1u;
 	}
 
 	/// <summary>
@@ -359,16 +350,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsNativeStartupPending()
 	{
-		int flag;
-		if (HasNativeVtables() && !vtablesInitialized || HasNativeInitializers() && !initializersRun && (int)__scrt_current_native_startup_state == 0)
-		{
-			flag = 1;
-		}
-		else
-		{
-			flag = 0;
-		}
-		return (byte)flag != 0;
+		return HasNativeVtables() && !vtablesInitialized || HasNativeInitializers() && !initializersRun && (int)__scrt_current_native_startup_state == 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -746,17 +728,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool HasManagedValue()
 	{
-		int result;
-		if (GetManagedLock() == null)
-		{
-			result = 0;
-		}
-		else
-		{
-			int num = 1;
-			result = num;
-		}
-		return (byte)result != 0;
+		return GetManagedLock() != null;
 	}
 
 	/// <summary>
@@ -860,9 +832,8 @@ internal partial class Module1
 	[SecurityCritical]
 	internal unsafe static int _initatexit_m()
 	{
-		bool flag = true;
 		int result = 0;
-		if (TryAcquireHolder() == flag)
+		if (TryAcquireHolder())
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(256);
 			atExitTable = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
@@ -880,8 +851,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_app_domain()
 	{
-		bool flag = true;
-		if (TryAcquireHolder() == flag)
+		if (TryAcquireHolder())
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(256);
 			__onexitbegin_app_domain = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
