@@ -350,7 +350,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsNativeStartupPending()
 	{
-		return HasNativeVtables() && !vtablesInitialized || HasNativeInitializers() && !initializersRun && (int)__scrt_current_native_startup_state == 0;
+		return HasNativeVtables() && !vtablesInitialized || HasNativeInitializers() && !initializersRun && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -444,7 +444,7 @@ internal partial class Module1
 		if (nativeStartupOwned)
 		{
 			_cexit();
-			__scrt_current_native_startup_state = (__scrt_native_startup_state)0;
+			__scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
 			nativeStartupOwned = false;
 		}
 		initializersRun = false;
