@@ -54,7 +54,7 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe delegate*<void>* atExitTable;
 
-	internal static unsafe delegate*<void>* atExitTableCopy;
+	internal static unsafe delegate*<void>* atExitTableEnd;
 
 	internal static ulong atExitListSize;
 
@@ -398,7 +398,7 @@ internal partial class Module1
 	[SecurityCritical]
 	internal unsafe static void _exit_callback()
 	{
-		RunAtExitList(ref atExitTable, ref atExitTableCopy, ref atExitListSize);
+		RunAtExitList(ref atExitTable, ref atExitTableEnd, ref atExitListSize);
 	}
 
 	[SecurityCritical]
@@ -459,7 +459,7 @@ internal partial class Module1
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[SecurityCritical]
 	[PrePrepareMethod]
-	internal static void OnUnloadEvent(object A_0, EventArgs A_1)
+	internal static void OnUnloadEvent(object sender, EventArgs e)
 	{
 		if (unloadRegistered != 0 && Interlocked.Exchange(ref unloadHandled, 1) == 0)
 		{
@@ -483,9 +483,9 @@ internal partial class Module1
 	{
 		try
 		{
-			bool obj = Interlocked.Decrement(ref moduleRefCount) == 0;
+			bool flag = Interlocked.Decrement(ref moduleRefCount) == 0;
 			RunAppExitCallback();
-			if (obj)
+			if (flag)
 			{
 				UninitializeDefaultDomain();
 			}
@@ -624,11 +624,11 @@ internal partial class Module1
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal unsafe static NativeHandleSlot* SetErrorMessage(NativeHandleSlot* t, string A_1)
+	internal unsafe static NativeHandleSlot* SetErrorMessage(NativeHandleSlot* t, string message)
 	{
 		IntPtr intPtr = new IntPtr(*(long*)t);
 		GCHandle gCHandle = (GCHandle)intPtr;
-		gCHandle.Target = A_1;
+		gCHandle.Target = message;
 		return t;
 	}
 
@@ -837,7 +837,7 @@ internal partial class Module1
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(256);
 			atExitTable = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
-			atExitTableCopy = atExitTable;
+			atExitTableEnd = atExitTable;
 			atExitListSize = 32uL;
 			result = 1;
 		}

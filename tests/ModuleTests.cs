@@ -35,7 +35,7 @@ namespace AudioBridge.Tests
 			Assert.False(Module1.IsNativeStartupPending());
 			Assert.Equal(1, Module1.unloadRegistered);
 			Assert.True(Module1.atExitTable != null);
-			Assert.True(Module1.DecodePointer(Module1.atExitTable) == Module1.DecodePointer(Module1.atExitTableCopy));
+			Assert.True(Module1.DecodePointer(Module1.atExitTable) == Module1.DecodePointer(Module1.atExitTableEnd));
 			Assert.True(Module1.TryEnterLock());
 			Assert.True(Module1.TryExitLock());
 		}
