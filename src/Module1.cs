@@ -875,6 +875,6 @@ internal partial class Module1
 	[SecurityCritical]
 	internal unsafe static delegate*<void*> ResolveMethodPointer(delegate*<void*> methodToken)
 	{
-		return (delegate*<void*>)((nint)GetThisModuleHandle().ResolveMethodHandle((int)(nint)methodToken).GetFunctionPointer()).ToPointer();
+		return (delegate*<void*>)GetThisModuleHandle().ResolveMethodHandle((int)methodToken).GetFunctionPointer().ToPointer();
 	}
 }

@@ -17,13 +17,13 @@ namespace std
 		[SpecialName]
 		public unsafe static void CopyExceptionPointer(exception_ptr* A_0, exception_ptr* A_1)
 		{
-			Module1.__ExceptionPtrCopy((void*)A_0, (void*)A_1);
+			Module1.__ExceptionPtrCopy(A_0, A_1);
 		}
 
 		[SpecialName]
 		public unsafe static void DestroyExceptionPointer(exception_ptr* A_0)
 		{
-			Module1.__ExceptionPtrDestroy((void*)A_0);
+			Module1.__ExceptionPtrDestroy(A_0);
 		}
 	}
 }
